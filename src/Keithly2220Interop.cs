@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using Ivi.Visa;
 using System.Threading;
@@ -33,12 +34,8 @@ namespace Keithly2220InteropLib
         public int SetChannel { set { Channel = value.ToString(); } }
 
 
-        /// <summary>
-        /// Uses current-culture ToString, so a culture with a comma decimal separator sends e.g.
-        /// "1,5" instead of "1.5".
-        /// </summary>
-        public double SetVoltage { set { Voltage = value.ToString(); } }
-        public double SetCurrent { set { Current = value.ToString(); } }
+        public double SetVoltage { set { Voltage = value.ToString(CultureInfo.InvariantCulture); } }
+        public double SetCurrent { set { Current = value.ToString(CultureInfo.InvariantCulture); } }
         private List<string> _ResourceString { get; set; }
         private bool _IsConnected { get; set; }
 
@@ -51,9 +48,8 @@ namespace Keithly2220InteropLib
         public Keithly2220Interop(List<string> ResourceString)
         {
             _ResourceString = ResourceString;
-            // Starts true and is only ever cleared, so a failed address leaves it false even if a
-            // later one connects.
-            _IsConnected = true;
+            // Set only once the loop has connected to a supply.
+            _IsConnected = false;
 
             Channel = string.Empty;
 
@@ -86,12 +82,10 @@ namespace Keithly2220InteropLib
                 }
                 catch (Exception)
                 {
-                    _IsConnected = false;
                     KeithlyPowerSupply?.Dispose();
+                    continue;
                 }
 
-                // On an open failure the field may still hold the previous, disposed session, so
-                // this test alone does not prove the session is live.
                 if (KeithlyPowerSupply == null || KeithlyPowerSupply.HardwareInterfaceType != HardwareInterfaceType.Usb) continue;
 
                 KeithlyPowerSupply.FormattedIO.WriteLine("*IDN?");
@@ -111,6 +105,7 @@ namespace Keithly2220InteropLib
                 // Remote mode is needed before the front panel stops overriding commands.
                 KeithlyPowerSupply.FormattedIO.WriteLine("SYST:REM");
                 KeithlyPowerSupply.FormattedIO.DiscardBuffers();
+                _IsConnected = true;
                 break;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -32,6 +33,33 @@ namespace Keithly2220InteropLib.Tests
         {
             Assert.True(Connect(Address).IsConnected());
             Assert.False(Connect("USB0::0x1234::0x5678::1::INSTR").IsConnected());
+            Assert.False(Connect().IsConnected());
+        }
+
+        [Fact]
+        public void ConnectsPastAFailingAddress()
+        {
+            var powerSupply = Connect("GPIB0::5::INSTR", Address);
+            Assert.True(powerSupply.IsConnected());
+            SetOutIV(powerSupply, 1, 5, 1);
+            Assert.Equal(("5.000", "0.500"), Measure(powerSupply));
+        }
+
+        [Fact]
+        public void SendsSetpointsInTheInvariantCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var powerSupply = Connect(Address);
+                SetOutIV(powerSupply, 1, 1.5, 0.1);
+                Assert.Equal(("1.000", "0.100"), Measure(powerSupply));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
