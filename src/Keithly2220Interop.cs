@@ -86,7 +86,12 @@ namespace Keithly2220InteropLib
                     continue;
                 }
 
-                if (KeithlyPowerSupply == null || KeithlyPowerSupply.HardwareInterfaceType != HardwareInterfaceType.Usb) continue;
+                if (KeithlyPowerSupply == null || KeithlyPowerSupply.HardwareInterfaceType != HardwareInterfaceType.Usb)
+                {
+                    KeithlyPowerSupply?.Dispose();
+                    KeithlyPowerSupply = null;
+                    continue;
+                }
 
                 KeithlyPowerSupply.FormattedIO.WriteLine("*IDN?");
                 // An identity reply has four comma-separated fields; the first is checked for the
@@ -99,6 +104,8 @@ namespace Keithly2220InteropLib
                 if (InitializeCheck.Length != 4 || !InitializeCheck[0].ToLower().Contains("keithley"))
                 {
                     _IsConnected = false;
+                    KeithlyPowerSupply.Dispose();
+                    KeithlyPowerSupply = null;
                     continue;
                 }
 
@@ -148,13 +155,13 @@ namespace Keithly2220InteropLib
         {
             // Every command selects the channel first because the unit applies settings to the
             // selected channel only.
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("OUTP {0}", 1));
         }
 
         public void TurnOffOutput()
         {
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("OUTP {0}", 0));
         }
 
@@ -162,7 +169,7 @@ namespace Keithly2220InteropLib
 
         public void SetOutCurrent()
         {
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             // Short pause lets the instrument act on the selection before the next command.
             Thread.Sleep(20);
             KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("CURR {0}", Current));
@@ -187,7 +194,7 @@ namespace Keithly2220InteropLib
 
         public string GetOutCurrent()
         {
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             Thread.Sleep(20);
             KeithlyPowerSupply.FormattedIO.WriteLine("MEAS:CURR?");
             Thread.Sleep(20);
@@ -198,14 +205,14 @@ namespace Keithly2220InteropLib
 
         public void SetOutVoltage()
         {
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             Thread.Sleep(20);
             KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("VOLT {0}", Voltage));
         }
 
         public string GetOutVoltage()
         {
-            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:SEL {0}", Channel));
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("INST:NSEL {0}", Channel));
             Thread.Sleep(20);
             KeithlyPowerSupply.FormattedIO.WriteLine("MEAS:VOLT?");
             Thread.Sleep(20);

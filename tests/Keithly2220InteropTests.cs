@@ -9,6 +9,7 @@ namespace Keithly2220InteropLib.Tests
     public class Keithly2220InteropTests
     {
         private const string Address = "USB0::0x05E6::0x2220::9012345::INSTR";
+        private const string OtherInstrument = "USB0::0x1234::0x5678::1::INSTR";
 
         private static Keithly2220Interop Connect(params string[] addresses)
         {
@@ -32,14 +33,16 @@ namespace Keithly2220InteropLib.Tests
         public void ConnectsOnlyWhereASupplyAnswers()
         {
             Assert.True(Connect(Address).IsConnected());
-            Assert.False(Connect("USB0::0x1234::0x5678::1::INSTR").IsConnected());
+            var powerSupply = Connect(OtherInstrument);
+            Assert.False(powerSupply.IsConnected());
+            Assert.Throws<NullReferenceException>(() => powerSupply.Reset());
             Assert.False(Connect().IsConnected());
         }
 
         [Fact]
         public void ConnectsPastAFailingAddress()
         {
-            var powerSupply = Connect("GPIB0::5::INSTR", Address);
+            var powerSupply = Connect(OtherInstrument, "GPIB0::5::INSTR", Address);
             Assert.True(powerSupply.IsConnected());
             SetOutIV(powerSupply, 1, 5, 1);
             Assert.Equal(("5.000", "0.500"), Measure(powerSupply));

@@ -9,13 +9,13 @@ namespace Ivi.Visa
     public class SimulatedPowerSupply
     {
         private const double LoadOhms = 10;
-        private readonly string Serial;
+        private readonly string Identity;
         private readonly double[] Voltage = new double[2];
         private readonly double[] Current = new double[2];
         private readonly bool[] Output = new bool[2];
         private int Selected;
 
-        public SimulatedPowerSupply(string serial) { Serial = serial; }
+        public SimulatedPowerSupply(string identity) { Identity = identity; }
 
         /// <summary>
         /// Carries out one command and returns its reply, or null when it has none.
@@ -27,8 +27,10 @@ namespace Ivi.Visa
             switch (parts[0].ToUpperInvariant())
             {
                 case "*IDN?":
-                    return "Keithley Instruments,2220-30-1," + Serial + ",1.0";
+                    return Identity;
                 case "INST:SEL":
+                    if (argument.ToUpperInvariant() == "CH1" || argument.ToUpperInvariant() == "CH2") Selected = argument[2] - '1';
+                    break;
                 case "INST:NSEL":
                     if (argument == "1" || argument == "2") Selected = int.Parse(argument) - 1;
                     break;

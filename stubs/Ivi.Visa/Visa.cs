@@ -1,5 +1,6 @@
-// Stand-in for the VISA library (Ivi.Visa): only the members the driver calls. A USB address of the
-// supply opens a session on a new SimulatedPowerSupply; any other address throws.
+// Stand-in for the VISA library (Ivi.Visa): only the members the driver calls. A USB address opens a
+// session on a new SimulatedPowerSupply, answering as the supply for vendor 0x05E6 and as another
+// maker's instrument for any other vendor; any other address throws.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -36,9 +37,10 @@ namespace Ivi.Visa
     {
         public static IVisaSession Open(string resourceName)
         {
-            var address = Regex.Match(resourceName, @"^USB\d*::0x05E6::0x2220::([^:]+)::INSTR$", RegexOptions.IgnoreCase);
+            var address = Regex.Match(resourceName, @"^USB\d*::0x([0-9A-F]+)::0x([0-9A-F]+)::([^:]+)::INSTR$", RegexOptions.IgnoreCase);
             if (!address.Success) throw new InvalidOperationException("No device at " + resourceName);
-            return new UsbSession(new SimulatedPowerSupply(address.Groups[1].Value));
+            var maker = string.Equals(address.Groups[1].Value, "05E6", StringComparison.OrdinalIgnoreCase) ? "Keithley Instruments" : "Vendor 0x" + address.Groups[1].Value;
+            return new UsbSession(new SimulatedPowerSupply(maker + ",Model 0x" + address.Groups[2].Value + "," + address.Groups[3].Value + ",1.0"));
         }
     }
 
