@@ -28,9 +28,6 @@ namespace Ivi.Visa
             {
                 case "*IDN?":
                     return Identity;
-                case "INST:SEL":
-                    if (argument.ToUpperInvariant() == "CH1" || argument.ToUpperInvariant() == "CH2") Selected = argument[2] - '1';
-                    break;
                 case "INST:NSEL":
                     if (argument == "1" || argument == "2") Selected = int.Parse(argument) - 1;
                     break;
