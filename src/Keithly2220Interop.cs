@@ -143,8 +143,7 @@ namespace Keithly2220InteropLib
 
         public void RecallSetup(string filename)
         {
-            string setupFilename = string.Format("RECALL:SETUP \"{0}\" ", filename);
-            KeithlyPowerSupply.FormattedIO.WriteLine(setupFilename);
+            KeithlyPowerSupply.FormattedIO.WriteLine(string.Format("RECALL:SETUP \"{0}\" ", filename));
         }
         public void Reset()
         {
